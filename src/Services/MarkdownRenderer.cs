@@ -150,7 +150,7 @@ internal static partial class MarkdownRenderer
     /// These checks must match the block tests in Render. Otherwise a paragraph would swallow a
     /// following block.
     /// </summary>
-    private static bool IsBlockStart(string[] lines, int index)
+    internal static bool IsBlockStart(string[] lines, int index)
     {
         var line = lines[index];
         return FenceRegex().IsMatch(line) || HeadingRegex().IsMatch(line) || HorizontalRuleRegex().IsMatch(line) ||
@@ -193,11 +193,11 @@ internal static partial class MarkdownRenderer
     /// For example, "| a | b |" gives ["a", "b"]. Only the outer pipes are stripped before
     /// splitting.
     /// </summary>
-    private static string[] ParseCells(string line) => line.Trim().Trim('|').Split('|').Select(x => x.Trim()).ToArray();
+    internal static string[] ParseCells(string line) => line.Trim().Trim('|').Split('|').Select(x => x.Trim()).ToArray();
     /// <summary>
     /// Two pipes are required, so a single "a | b" line is not a table row.
     /// </summary>
-    private static bool IsTableRow(string line) => line.Count(c => c == '|') >= 2;
+    internal static bool IsTableRow(string line) => line.Count(c => c == '|') >= 2;
 
     private static void AddInlines(InlineCollection inlines, string text)
     {
@@ -244,16 +244,16 @@ internal static partial class MarkdownRenderer
         e.Handled = true;
     }
 
-    [GeneratedRegex(@"^\s*```\s*([^`]*)$")] private static partial Regex FenceRegex();
-    [GeneratedRegex(@"^(#{1,6})\s+(.+)$")] private static partial Regex HeadingRegex();
-    [GeneratedRegex(@"^(\s*)[-+*]\s+(.+)$")] private static partial Regex UnorderedListRegex();
-    [GeneratedRegex(@"^(\s*)\d+[.)]\s+(.+)$")] private static partial Regex OrderedListRegex();
-    [GeneratedRegex(@"^\s*((-{3,})|(\*{3,})|(_{3,}))\s*$")] private static partial Regex HorizontalRuleRegex();
-    [GeneratedRegex(@"^\s*\|?\s*:?-{3,}:?\s*(\|\s*:?-{3,}:?\s*)+\|?\s*$")] private static partial Regex TableSeparatorRegex();
+    [GeneratedRegex(@"^\s*```\s*([^`]*)$")] internal static partial Regex FenceRegex();
+    [GeneratedRegex(@"^(#{1,6})\s+(.+)$")] internal static partial Regex HeadingRegex();
+    [GeneratedRegex(@"^(\s*)[-+*]\s+(.+)$")] internal static partial Regex UnorderedListRegex();
+    [GeneratedRegex(@"^(\s*)\d+[.)]\s+(.+)$")] internal static partial Regex OrderedListRegex();
+    [GeneratedRegex(@"^\s*((-{3,})|(\*{3,})|(_{3,}))\s*$")] internal static partial Regex HorizontalRuleRegex();
+    [GeneratedRegex(@"^\s*\|?\s*:?-{3,}:?\s*(\|\s*:?-{3,}:?\s*)+\|?\s*$")] internal static partial Regex TableSeparatorRegex();
     /// <summary>
     /// The order of the alternatives matters. Image comes before link because "![a](b)" contains
     /// link syntax, and bold comes before italic so "**" is not read as two italics.
     /// </summary>
     [GeneratedRegex(@"(?<image>!\[(?<imageAlt>[^\]]*)\]\((?<imageUrl>[^)]+)\))|(?<link>\[(?<linkText>[^\]]+)\]\((?<linkUrl>[^)]+)\))|(?<bold>\*\*(?<boldText>.+?)\*\*|__(?<boldText>.+?)__)|(?<code>`(?<codeText>[^`]+)`)|(?<italic>\*(?<italicText>[^*]+)\*|_(?<italicText>[^_]+)_)")]
-    private static partial Regex InlineRegex();
+    internal static partial Regex InlineRegex();
 }

@@ -11,7 +11,7 @@ internal sealed record FeedbackRequest(
 /// <summary>
 /// PayloadBytes is the size of what was sent. MessageId identifies the sent message.
 /// </summary>
-internal sealed record FeedbackSendResult(string MessageId, int PayloadBytes, bool Succeeded = true, string Message = "");
+internal sealed record FeedbackSendResult(string MessageId, int PayloadBytes, bool Succeeded, string Message);
 
 internal sealed class FeedbackSendException : Exception
 {

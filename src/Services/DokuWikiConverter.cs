@@ -21,13 +21,21 @@ internal static class DokuWikiConverter
                 var separator = row == 0 ? "^" : "|";
                 return separator + " " + string.Join($" {separator} ", cells.Select(ConvertInlines)) + " " + separator;
             })),
-            // DokuWiki has five heading sizes, "======" being the largest, so levels 5 and 6 share "==".
-            MarkdownBlockKind.Heading => $"{new string('=', Math.Max(2, 7 - block.Level))} {ConvertInlines(block.Text)} {new string('=', Math.Max(2, 7 - block.Level))}",
+            MarkdownBlockKind.Heading => Heading(block.Level, ConvertInlines(block.Text)),
             MarkdownBlockKind.Rule => "----",
             MarkdownBlockKind.List => string.Join(newLine, block.Items!.Select(item => (block.Ordered ? "  - " : "  * ") + ConvertInlines(item))),
             MarkdownBlockKind.Quote => "> " + ConvertInlines(block.Text),
             _ => ConvertInlines(block.Text)
         }));
+    }
+
+    /// <summary>
+    /// DokuWiki has five heading sizes, "======" being the largest, so levels 5 and 6 share "==".
+    /// </summary>
+    private static string Heading(int level, string text)
+    {
+        var marks = new string('=', Math.Max(2, 7 - level));
+        return $"{marks} {text} {marks}";
     }
 
     /// <summary>

@@ -119,6 +119,10 @@ public partial class FeedbackWindow : Window
         FeedbackSendResult result = await PayloadAirlockFeedbackService.SendAsync(CurrentRequest);
         // Cleared before the failure path's UpdateValidation so Send can become enabled again.
         _isSending = false;
+        // Cancel or the close box may have closed the window while the send ran; setting
+        // DialogResult on it would then throw.
+        if (!IsLoaded)
+            return;
 
         if (result.Succeeded)
         {

@@ -272,9 +272,13 @@ public partial class MainWindow : Window
             // update never prompts.
             if (!ConfirmDiscardChanges()) return;
             StatusText.Text = LocalizationService.T("DownloadingUpdate");
+            var textBeforeDownload = Editor.Text;
             var downloaded = await UpdateService.DownloadAsync(update);
-            // The dirty flag is cleared because the changes were already saved or discarded above.
-            // Otherwise Close would trigger the save prompt a second time in Window_Closing.
+            // Changes from before the download were already saved or discarded above, so only edits
+            // made while it ran are confirmed here. The dirty flag is then cleared; otherwise Close
+            // would trigger the save prompt a second time in Window_Closing.
+            _isDirty &= Editor.Text != textBeforeDownload;
+            if (!ConfirmDiscardChanges()) return;
             _isDirty = false;
             UpdateTitle();
             // The update is started before the window closes; Close is the last step.

@@ -77,7 +77,7 @@ public partial class FeedbackWindow : Window
     private void UpdateValidation()
     {
         FeedbackRequest request = CurrentRequest;
-        int size = PayloadAirlockFeedbackService.GetPayloadSize(request);
+        int size = FeedbackService.GetPayloadSize(request);
         PayloadSizeText.Text = LocalizationService.T(
             "FeedbackPayloadSize",
             size,
@@ -116,7 +116,7 @@ public partial class FeedbackWindow : Window
         _isSending = true;
         SendButton.IsEnabled = false;
         SendStatusText.Text = LocalizationService.T("FeedbackSending");
-        FeedbackSendResult result = await PayloadAirlockFeedbackService.SendAsync(CurrentRequest);
+        FeedbackSendResult result = await FeedbackService.SendAsync(CurrentRequest);
         // Cleared before the failure path's UpdateValidation so Send can become enabled again.
         _isSending = false;
         // Cancel or the close box may have closed the window while the send ran; setting

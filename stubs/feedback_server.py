@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the maker's feedback server, which PayloadAirlockFeedbackService posts to.
+"""Stand-in for the maker's feedback server, which FeedbackService posts to.
 
 Usage: python3 stubs/feedback_server.py PORT   (listens on 127.0.0.1:PORT, any path)
 A POSTed JSON object of at most 4096 bytes with a subject and a description gets 201 with a new

@@ -10,7 +10,7 @@ namespace MarkupDesk.Tests;
 /// <summary>
 /// The only class that sets MARKUPDESK_FEEDBACK_URL: once, to its own server on 127.0.0.1.
 /// </summary>
-public class PayloadAirlockFeedbackServiceTests(PayloadAirlockFeedbackServiceTests.Server server) : IClassFixture<PayloadAirlockFeedbackServiceTests.Server>
+public class FeedbackServiceTests(FeedbackServiceTests.Server server) : IClassFixture<FeedbackServiceTests.Server>
 {
     public sealed class Server : IDisposable
     {
@@ -50,16 +50,16 @@ public class PayloadAirlockFeedbackServiceTests(PayloadAirlockFeedbackServiceTes
     {
         server.Status = HttpStatusCode.Created;
         var request = new FeedbackRequest(FeedbackKind.FeatureRequest, "Tables", "Bitte Tabellen für Übersichten", false);
-        var result = await PayloadAirlockFeedbackService.SendAsync(request);
+        var result = await FeedbackService.SendAsync(request);
         Assert.True(result.Succeeded, result.Message);
         Assert.Equal(server.MessageId, result.MessageId);
         Assert.Equal(server.Received.Length, result.PayloadBytes);
-        Assert.Equal(PayloadAirlockFeedbackService.GetPayloadSize(request), result.PayloadBytes);
+        Assert.Equal(FeedbackService.GetPayloadSize(request), result.PayloadBytes);
         Assert.Equal("""{"kind":1,"subject":"Tables","description":"Bitte Tabellen für Übersichten"}""", Encoding.UTF8.GetString(server.Received));
 
-        await PayloadAirlockFeedbackService.SendAsync(request with { IncludeTechnicalInformation = true });
+        await FeedbackService.SendAsync(request with { IncludeTechnicalInformation = true });
         var json = JsonDocument.Parse(server.Received).RootElement;
-        Assert.Equal(typeof(PayloadAirlockFeedbackService).Assembly.GetName().Version!.ToString(), json.GetProperty("version").GetString());
+        Assert.Equal(typeof(FeedbackService).Assembly.GetName().Version!.ToString(), json.GetProperty("version").GetString());
         Assert.Equal(RuntimeInformation.OSDescription, json.GetProperty("osDescription").GetString());
         Assert.Equal(RuntimeInformation.FrameworkDescription, json.GetProperty("runtime").GetString());
         Assert.Contains(json.GetProperty("uiLanguage").GetString(), LocalizationService.Languages.Select(language => language.Code));
@@ -69,11 +69,11 @@ public class PayloadAirlockFeedbackServiceTests(PayloadAirlockFeedbackServiceTes
     public async Task SendFailsWithTheStatusOnAnErrorAnswerAndDoesNotPostOversizedFeedback()
     {
         server.Status = HttpStatusCode.InternalServerError;
-        var result = await PayloadAirlockFeedbackService.SendAsync(new(FeedbackKind.BugReport, "Crash", "On save", false));
+        var result = await FeedbackService.SendAsync(new(FeedbackKind.BugReport, "Crash", "On save", false));
         Assert.False(result.Succeeded);
         Assert.Contains("500", result.Message);
 
-        result = await PayloadAirlockFeedbackService.SendAsync(new(FeedbackKind.BugReport, "Crash", new string('x', 4097), false));
+        result = await FeedbackService.SendAsync(new(FeedbackKind.BugReport, "Crash", new string('x', 4097), false));
         Assert.False(result.Succeeded);
         Assert.True(server.Received.Length < result.PayloadBytes);
     }

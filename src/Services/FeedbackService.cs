@@ -11,7 +11,7 @@ namespace MarkupDesk.Services;
 /// variable MARKUPDESK_FEEDBACK_URL (read at each send). The payload carries the kind as its
 /// number, subject, description and, only when asked for, version, OS, .NET runtime and UI language.
 /// </summary>
-internal static class PayloadAirlockFeedbackService
+internal static class FeedbackService
 {
     private const int MaxPayloadBytes = 4096;
 
@@ -79,7 +79,7 @@ internal static class PayloadAirlockFeedbackService
             Kind = (int)request.Kind,
             request.Subject,
             request.Description,
-            Version = technical ? typeof(PayloadAirlockFeedbackService).Assembly.GetName().Version?.ToString() : null,
+            Version = technical ? typeof(FeedbackService).Assembly.GetName().Version?.ToString() : null,
             OsDescription = technical ? RuntimeInformation.OSDescription : null,
             Runtime = technical ? RuntimeInformation.FrameworkDescription : null,
             UiLanguage = technical ? LocalizationService.CurrentLanguage : null

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using System;
 using System.Windows;
 using MarkupDesk.Services;
@@ -81,9 +80,8 @@ public partial class FeedbackWindow : Window
         PayloadSizeText.Text = LocalizationService.T(
             "FeedbackPayloadSize",
             size,
-            4096);
-        // Uses the same 4096 limit as the validation below; keep both in step.
-        PayloadSizeText.Foreground = size > 4096
+            FeedbackService.MaxPayloadBytes);
+        PayloadSizeText.Foreground = size > FeedbackService.MaxPayloadBytes
             ? System.Windows.Media.Brushes.Firebrick
             : (System.Windows.Media.Brush)FindResource("MutedBrush");
 
@@ -93,11 +91,11 @@ public partial class FeedbackWindow : Window
             validation = LocalizationService.T("FeedbackSubjectRequired");
         else if (string.IsNullOrWhiteSpace(request.Description))
             validation = LocalizationService.T("FeedbackDescriptionRequired");
-        else if (size > 4096)
+        else if (size > FeedbackService.MaxPayloadBytes)
             validation = LocalizationService.T(
                 "FeedbackTooLarge",
                 size,
-                4096);
+                FeedbackService.MaxPayloadBytes);
 
         ValidationText.Text = validation ?? string.Empty;
         ValidationText.Visibility = validation is null

@@ -13,7 +13,7 @@ namespace MarkupDesk.Services;
 /// </summary>
 internal static class FeedbackService
 {
-    private const int MaxPayloadBytes = 4096;
+    public const int MaxPayloadBytes = 4096;
 
     private static readonly HttpClient Http = new();
     // Umlauts stay two UTF-8 bytes instead of a six-byte \u escape, sparing the 4096-byte budget.

@@ -73,7 +73,7 @@ public class FeedbackServiceTests(FeedbackServiceTests.Server server) : IClassFi
         Assert.False(result.Succeeded);
         Assert.Contains("500", result.Message);
 
-        result = await FeedbackService.SendAsync(new(FeedbackKind.BugReport, "Crash", new string('x', 4097), false));
+        result = await FeedbackService.SendAsync(new(FeedbackKind.BugReport, "Crash", new string('x', FeedbackService.MaxPayloadBytes + 1), false));
         Assert.False(result.Succeeded);
         Assert.True(server.Received.Length < result.PayloadBytes);
     }

@@ -7,7 +7,6 @@ using System.Windows.Navigation;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
 using WpfFontFamily = System.Windows.Media.FontFamily;
-using LinkText = System.Windows.Documents.Run;
 using System.Linq;
 using System.Text.RegularExpressions;
 namespace MarkupDesk.Services;
@@ -140,7 +139,7 @@ internal static partial class MarkdownRenderer
         // Empty or whitespace-only input shows a localized placeholder instead of a blank page.
         if (document.Blocks.Count == 0)
         {
-            document.Blocks.Add(new Paragraph(new LinkText(LocalizationService.T("PreviewEmpty"))) { Foreground = MutedBrush, FontStyle = FontStyles.Italic });
+            document.Blocks.Add(new Paragraph(new Run(LocalizationService.T("PreviewEmpty"))) { Foreground = MutedBrush, FontStyle = FontStyles.Italic });
         }
 
         return document;
@@ -162,8 +161,8 @@ internal static partial class MarkdownRenderer
     {
         var paragraph = new Paragraph { FontFamily = new WpfFontFamily("Cascadia Mono, Consolas"), FontSize = 13, Background = CodeBrush, Padding = new Thickness(12), Margin = new Thickness(0, 6, 0, 12), LineHeight = 20 };
         // The language label sits on its own line above the code in smaller, muted text.
-        if (!string.IsNullOrEmpty(language)) paragraph.Inlines.Add(new LinkText(language + Environment.NewLine) { Foreground = MutedBrush, FontSize = 11 });
-        paragraph.Inlines.Add(new LinkText(code));
+        if (!string.IsNullOrEmpty(language)) paragraph.Inlines.Add(new Run(language + Environment.NewLine) { Foreground = MutedBrush, FontSize = 11 });
+        paragraph.Inlines.Add(new Run(code));
         return paragraph;
     }
 
@@ -205,14 +204,14 @@ internal static partial class MarkdownRenderer
         foreach (Match match in InlineRegex().Matches(text))
         {
             // Plain text between inline matches is kept as is.
-            if (match.Index > position) inlines.Add(new LinkText(text[position..match.Index]));
+            if (match.Index > position) inlines.Add(new Run(text[position..match.Index]));
             if (match.Groups["image"].Success)
             {
-                inlines.Add(new LinkText("[Bild: " + match.Groups["imageAlt"].Value + "]") { Foreground = MutedBrush, FontStyle = FontStyles.Italic });
+                inlines.Add(new Run("[Bild: " + match.Groups["imageAlt"].Value + "]") { Foreground = MutedBrush, FontStyle = FontStyles.Italic });
             }
             else if (match.Groups["link"].Success)
             {
-                var link = new Hyperlink(new LinkText(match.Groups["linkText"].Value)) { Foreground = AccentBrush };
+                var link = new Hyperlink(new Run(match.Groups["linkText"].Value)) { Foreground = AccentBrush };
                 // Only absolute URIs become clickable. Anything else shows link styling but does
                 // nothing when clicked.
                 if (Uri.TryCreate(match.Groups["linkUrl"].Value, UriKind.Absolute, out var target))
@@ -222,13 +221,13 @@ internal static partial class MarkdownRenderer
                 }
                 inlines.Add(link);
             }
-            else if (match.Groups["bold"].Success) inlines.Add(new Bold(new LinkText(match.Groups["boldText"].Value)));
-            else if (match.Groups["code"].Success) inlines.Add(new LinkText(match.Groups["codeText"].Value) { FontFamily = new WpfFontFamily("Cascadia Mono, Consolas"), Background = CodeBrush });
-            else if (match.Groups["italic"].Success) inlines.Add(new Italic(new LinkText(match.Groups["italicText"].Value)));
+            else if (match.Groups["bold"].Success) inlines.Add(new Bold(new Run(match.Groups["boldText"].Value)));
+            else if (match.Groups["code"].Success) inlines.Add(new Run(match.Groups["codeText"].Value) { FontFamily = new WpfFontFamily("Cascadia Mono, Consolas"), Background = CodeBrush });
+            else if (match.Groups["italic"].Success) inlines.Add(new Italic(new Run(match.Groups["italicText"].Value)));
             // Text inside a match is never re-scanned, so inline styles do not nest.
             position = match.Index + match.Length;
         }
-        if (position < text.Length) inlines.Add(new LinkText(text[position..]));
+        if (position < text.Length) inlines.Add(new Run(text[position..]));
     }
 
     /// <summary>

@@ -260,7 +260,7 @@ public partial class MainWindow : Window
                 if (manual)
                 {
                     AppDialog.ShowInfo(this, LocalizationService.T("UpToDate"), LocalizationService.T("UpToDateText"));
-                    // Bestätigung auch in der Statusleiste anzeigen, wenn der Dialog geschlossen wurde.
+                    // The status bar keeps the answer once the dialog is closed.
                     StatusText.Text = LocalizationService.T("NoUpdates");
                 }
                 return;
